@@ -74,6 +74,7 @@ namespace Zalvibex {
             this.ErrorMessage = null;
 
             bool OperationResult;
+            Random RandomBytes = new Random();
             Task task = this.CurrentJob.GetTask(this.CurrentTaskNo);
             BitLevelCopyProperties.DataSourceType SourceType = BitLevelCopyProperties.DataSourceType.File;
             if(task.Properties != null) {
@@ -192,7 +193,17 @@ namespace Zalvibex {
                         if(SourceType == BitLevelCopyProperties.DataSourceType.File) {
                             OperationResult = Native.ReadFile(hSource, bufSource.Queue, BUFFER_SIZE, out bufSource.BytesRead, 0);
                         } else {
-                            OperationResult = false;
+                            // A pattern source fills the buffer with its pass's bytes up to
+                            // TotalBytes, then gives 0 bytes as the end of a file does.
+                            bufSource.BytesRead = (int)Math.Min(BUFFER_SIZE, this.TotalBytes - BufferFreeBytes);
+                            byte[] Pattern = new byte[bufSource.BytesRead];
+                            if(SourceType == BitLevelCopyProperties.DataSourceType.Ones) {
+                                for(int p = 0; p < Pattern.Length; p++) { Pattern[p] = 0xFF; }
+                            } else if(SourceType == BitLevelCopyProperties.DataSourceType.Random) {
+                                RandomBytes.NextBytes(Pattern);
+                            }
+                            Marshal.Copy(Pattern, 0, bufSource.Queue, Pattern.Length);
+                            OperationResult = true;
                         }
 
                         if(OperationResult == false) {
@@ -382,9 +393,9 @@ namespace Zalvibex {
                 }
             } while(message == null && fileBuffer != null);
 
-            // A write error after more bytes than the target disk holds is treated as running past
+            // A write error once the target disk's whole size is written is treated as running past
             // its end, and the target still counts as a success.
-            if(message != null && this.GetGeometry(fileBuffer.FileHandles[TargetNo], out Native.DISK_GEOMETRY DestDiskGeo) == true && this.TotalBytesCompleted[TargetNo] > DestDiskGeo.DiskSize) {
+            if(message != null && this.GetGeometry(fileBuffer.FileHandles[TargetNo], out Native.DISK_GEOMETRY DestDiskGeo) == true && this.TotalBytesCompleted[TargetNo] >= DestDiskGeo.DiskSize) {
                 message = null;
                 Logger.LogEntry("* WRITE THREAD (" + Volume.DrivePath + ") ERROR OCCURRED: Error will be ignored because it occurred outside the bounds of the drive *");
             }

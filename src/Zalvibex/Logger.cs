@@ -77,6 +77,12 @@ namespace Zalvibex
 
         public static void WritePending()
         {
+            lock (thisLock)
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(FileName)));
+                File.AppendAllText(FileName, Log);
+                Log = "";
+            }
         }
     }
 }

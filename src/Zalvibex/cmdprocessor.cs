@@ -237,8 +237,17 @@ namespace Zalvibex
                 // copied so far is partial.
                 if (proc.WaitForExit(ExitTimeout))
                 {
-                    if (kill == true) proc.Kill();
-                    else proc.WaitForExit();
+                    if (kill == true)
+                    {
+                        try
+                        {
+                            proc.Kill();
+                        }
+                        catch (Exception)
+                        {
+                        }
+                    }
+                    proc.WaitForExit();
                     ExitCode = proc.ExitCode;
                 }
                 Output = sbFormatOutput.ToString();

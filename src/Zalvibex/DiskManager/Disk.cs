@@ -74,6 +74,16 @@ namespace Zalvibex.DiskManager
         public byte[] FATSpecificBytes;
     };
 
+    /// <summary>
+    /// The FAT32 fields of the boot sector that follow the common BPB: the FAT size at byte 0 and
+    /// the root directory's first cluster at byte 8 of FATSpecificBytes.
+    /// </summary>
+    public struct FATSpecificFields
+    {
+        public uint BPB_FATSz32;
+        public uint BPB_RootClus;
+    }
+
     public enum FATType { FAT16, FAT32, Unknown }
 
     /// <summary>
