@@ -120,9 +120,10 @@ namespace USBScrub
         /// </summary>
         private void tmrProgress_Tick(object sender, EventArgs e)
         {
+            bool bDone = !ImageThread.IsAlive;
             this.progressBar1.Value = Math.Max(0, Math.Min(100, ImageJob.Progress));
             this.lblStatus.Text = ImageJob.Status + " (" + ImageJob.Progress.ToString() + "%)";
-            if (!ImageThread.IsAlive)
+            if (bDone)
             {
                 this.tmrProgress.Stop();
                 this.lblStatus.Text = Result;
@@ -151,6 +152,7 @@ namespace USBScrub
             }
             else
             {
+                ImageJob.Progress = 100;
                 Result = "Done! The image was created.";
             }
         }
