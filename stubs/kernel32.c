@@ -65,10 +65,7 @@ void *CreateFile(const char *name, uint32_t access, uint32_t share, void *securi
         snprintf(path, sizeof path, "%s/PhysicalDrive%s", dir ? dir : ".", name + strlen(prefix));
     } else {
         snprintf(path, sizeof path, "%s", name);
-        if (disposition == 2) mode |= O_CREAT | O_TRUNC;          /* CREATE_ALWAYS */
-        else if (disposition == 1) mode |= O_CREAT | O_EXCL;      /* CREATE_NEW */
-        else if (disposition == 4) mode |= O_CREAT;               /* OPEN_ALWAYS */
-        else if (disposition == 5) mode |= O_TRUNC;               /* TRUNCATE_EXISTING */
+        if (disposition == 2) mode |= O_CREAT | O_TRUNC;          /* CREATE_ALWAYS; else OPEN_EXISTING */
     }
     int i;
     for (i = 0; i < MAX_HANDLES && handles[i].used; i++) {}
