@@ -243,9 +243,15 @@ namespace Zalvibex {
                         Native.SetFilePointer(sourceHandles.FileHandles[i2], 0, IntPtr.Zero, Native.EMoveMethod.Begin);
                     }
                     // Targets marked -1 failed the last pass and are dropped. The index steps back
-                    // because RemoveTarget shifts the remaining targets down one place.
+                    // because RemoveTarget shifts the remaining targets down one place. Their byte
+                    // counts and handles, the image file's included, move down with them, and the
+                    // dropped target's handle is closed.
                     for(int i2 = 0; i2 < this.CurrentJob.TargetCount; i2++) {
                         if(this.TotalBytesCompleted[i2] == -1) {
+                            Native.CloseHandle(sourceHandles.FileHandles[i2]);
+                            Array.Copy(this.TotalBytesCompleted, i2 + 1, this.TotalBytesCompleted, i2, this.TotalBytesCompleted.Length - i2 - 1);
+                            Array.Copy(sourceHandles.FileHandles, i2 + 1, sourceHandles.FileHandles, i2, sourceHandles.FileHandles.Length - i2 - 1);
+                            sourceHandles.FileHandles[sourceHandles.FileHandles.Length - 1] = IntPtr.Zero;
                             this.CurrentJob.RemoveTarget(i2--);
                         }
                     }
@@ -305,12 +311,13 @@ namespace Zalvibex {
                 }
             }
 
-            // A source read error after at least DiskGeo.DiskSize bytes counts as reading past the
-            // end of the drive and is dropped. An earlier error marks every target failed with -1.
-            if(this.ErrorMessage != null && BufferFreeBytes >= this.DiskGeo.DiskSize) {
+            // A source read error after at least DiskGeo.DiskSize bytes of a source drive whose
+            // geometry was read counts as reading past the end of the drive and is dropped. Any
+            // other error marks every target failed with -1.
+            if(this.ErrorMessage != null && this.DiskGeo.DiskSize > 0 && BufferFreeBytes >= this.DiskGeo.DiskSize) {
                 this.ErrorMessage = null;
                 Logger.LogEntry("* ERROR OCCURRED WHILE READING SOURCE: Error will be ignored because it occurred past the bounds of the drive *");
-            } else if(this.ErrorMessage != null && BufferFreeBytes < this.DiskGeo.DiskSize) {
+            } else if(this.ErrorMessage != null) {
                 for(int i = 0; i < this.TotalBytesCompleted.Length; i++) {
                     this.TotalBytesCompleted[i] = -1;
                 }

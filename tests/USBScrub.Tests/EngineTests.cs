@@ -97,6 +97,42 @@ namespace USBScrub.Tests
         }
 
         [Fact]
+        public void BitLevelCopy_FromAMissingImageFile_ReportsTheErrorAndFailsTheTarget()
+        {
+            Helpers.NewDrives(2 * MiB);
+            Task task = BitLevel(Path.Combine(Helpers.NewFolder(), "missing.img"));
+            var vols = new Dictionary<string, USBVolume>();
+            Job job = NewJob(task, vols, 0);
+
+            var manager = new AsyncReadWriteManager(job, 0, vols, new[] { task.Source }, 0);
+            manager.StartOperation(AsyncReadWriteManager.OperationType.BitLevelWrite);
+
+            Assert.StartsWith("Unable to open a source file", manager.GetError());
+            Assert.Equal(-1L, manager.TotalBytesCompleted[0]);
+        }
+
+        [Fact]
+        public void BitLevelCopy_AfterAFailedFirstTarget_VerifiesTheOthersAndTheImage()
+        {
+            Helpers.NewDrives(2 * MiB + 512, 2 * MiB + 512);
+            string image = Path.Combine(Helpers.NewFolder(), "drive.img");
+            Task task = BitLevel(@"\\.\PhysicalDrive0");
+            task.MakeImageFile = true;
+            task.ImageFilePath = image;
+            var vols = new Dictionary<string, USBVolume>();
+            Job job = NewJob(task, vols, 7, 1);
+            job.CopyVerify = true;
+
+            var manager = new AsyncReadWriteManager(job, 0, vols, new[] { task.Source }, 0);
+            manager.StartOperation(AsyncReadWriteManager.OperationType.BitLevelWrite);
+
+            Assert.Equal(1, job.TargetCount);
+            Assert.Equal("Copy and Verify complete!", vols["T1"].Status);
+            Assert.DoesNotContain("Error", job.Status);
+            Assert.Equal(File.ReadAllBytes(Helpers.Drive(0)), File.ReadAllBytes(image));
+        }
+
+        [Fact]
         public void BitLevelVerify_FailsTheTargetThatDiffers()
         {
             Helpers.NewDrives(2 * MiB + 512);
