@@ -141,14 +141,15 @@ namespace USBScrub
             AsyncReadWriteManager manager = new AsyncReadWriteManager(ImageJob, 0, new Dictionary<string, USBVolume>(), new string[] { (string)Source }, 0);
             manager.StartOperation(AsyncReadWriteManager.OperationType.BitLevelWrite);
 
-            //a source error comes from the engine; an image file that failed is marked -1
+            //a source error comes from the engine; an image file that failed is marked -1, and
+            //the job's status already holds the engine's "Error: ..." text for it
             if (manager.GetError() != null)
             {
                 Result = "Error: " + manager.GetError();
             }
             else if (manager.TotalBytesCompleted[0] == -1)
             {
-                Result = "Error: " + ImageJob.Status;
+                Result = ImageJob.Status;
             }
             else
             {
