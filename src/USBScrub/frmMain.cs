@@ -161,7 +161,7 @@ namespace USBScrub
         /// <param name="dlSuccess">List of all uninstalled devices</param>
         /// <param name="dlFail">List of devices that failed uninstall</param>
         /// <param name="dlConnected">List of already connected devices (ignored)</param>
-        /// <returns>Always true</returns>
+        /// <returns>True when every device class was listed and no device failed to uninstall</returns>
         private bool RemoveOldDevices(bool RemoveHubs, out List<string> dlSuccess, out List<string> dlFail, out List<string> dlConnected)
         {
             dlSuccess = new List<string>();
@@ -191,7 +191,7 @@ namespace USBScrub
                 IntPtr pDevInfo = Native.SetupDiGetClassDevs(ref arrGuids[j], 0, IntPtr.Zero, 0);
                 // SetupDiGetClassDevs returns INVALID_HANDLE_VALUE (-1) on failure. The class is
                 // then skipped, but it still gets its third of the bar.
-                if (pDevInfo.ToInt32() == -1)
+                if (pDevInfo.ToInt64() == -1)
                 {
                     //flag as error
                     if (dlFail.Count == 0 || !dlFail[0].StartsWith("An error"))
@@ -306,8 +306,8 @@ namespace USBScrub
                 Native.SetupDiDestroyDeviceInfoList(pDevInfo);
             }
 
-            //success
-            return true;
+            //success only if nothing failed
+            return (dlFail.Count == 0);
         }
 
         /// <summary>

@@ -44,7 +44,7 @@ namespace USBScrub.Tests
                 Helpers.Field<CheckBox>(form, "cbClearHubs").Checked = false;
                 string report = RunAndReadReport(form);
 
-                Assert.StartsWith("All old USB drives successfully uninstalled!", report);
+                Assert.StartsWith("Unable to uninstall all old USB drives!", report);
                 Assert.Contains("Failed to remove:", report);
                 Assert.Contains("USBSTOR\\DISK&VEN_E&PROD_F\\4&0", report);
                 Assert.Contains("Total failures: 1", report);
@@ -57,12 +57,14 @@ namespace USBScrub.Tests
                 Assert.Contains(left, l => l.Contains("VID_05E3&PID_0608"));
                 Assert.DoesNotContain(left, l => l.Contains("VEN_A"));
 
+                File.WriteAllLines(list, left.Where(l => !l.EndsWith("veto")));
                 Helpers.Field<CheckBox>(form, "cbClearHubs").Checked = true;
                 report = RunAndReadReport(form);
+                Assert.StartsWith("All old USB drives successfully uninstalled!", report);
                 Assert.Contains("USB\\VID_05E3&PID_0608\\5&1", report);
                 Assert.Contains("Total successful: 1", report);
                 left = File.ReadAllLines(list);
-                Assert.Equal(4, left.Length);
+                Assert.Equal(3, left.Length);
                 Assert.DoesNotContain(left, l => l.Contains("VID_05E3"));
             }
         }
