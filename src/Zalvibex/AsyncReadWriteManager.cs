@@ -156,6 +156,7 @@ namespace Zalvibex {
                             if(this.GetGeometry(hSource, out this.DiskGeo) == false) {
                                 this.ErrorMessage = "Unable to read source drive geometry information.";
                                 Logger.LogEntry("* READ THREAD (" + this.Operation.ToString() + ") CAN'T GET SOURCE DRIVE GEOMETRY *");
+                                Native.CloseHandle(hSource);
                                 break;
                             }
                             // A positive MaxBytesToCopy limits the copy. Zero or less copies the
@@ -277,12 +278,13 @@ namespace Zalvibex {
                     this.FileQueue.OpenWriteBuffer(0, ref ThreadsRunning);
                     this.FileQueue.CloseWriteBuffer(0);
                     sourceHandles.Queue.Reset();
-                    threads = this.StartThreads(Operation);
-                    // The count is set after the threads start, and it counts every thread,
-                    // including the image file writer.
-                    this.ThreadsRunning = threads.Length;
-
+                    // The count and the byte counts are set before the threads start, so a thread
+                    // that ends at once keeps its decrement and its -1 mark. The count includes
+                    // the image file writer.
+                    this.ThreadsRunning = (task.MakeImageFile == true) ? this.CurrentJob.TargetCount + 1 : this.CurrentJob.TargetCount;
                     this.TotalBytesCompleted = new long[QueueCount];
+                    threads = this.StartThreads(Operation);
+
                     BufferFreeBytes = 0;
                 }
                 // Closed once per file. A rewound handle stays open across repeat passes.
@@ -724,6 +726,7 @@ namespace Zalvibex {
                     if(!Native.MoveFilePointer(DiskHandles[TargetNo], buf.Position - sOffset)) {
                         int err = Native.GetLastError();
                         message = "Verify seek error - " + Native.GetErrorMessage(err) + " (" + err.ToString() + ") ";
+                        TotalBytesCompleted[TargetNo] = -1;
                         DiskCopyQueue.CloseBuffer(FileCounter.Index, TargetNo);
                         Logger.LogEntry("VERIFY THREAD (" + Volume.DrivePath + ") SEEK ERR: " + message);
                         break;

@@ -40,7 +40,7 @@ namespace Zalvibex
 
             string version = Assembly.GetExecutingAssembly().GetName().Version.ToString();
 
-            Log += "-------------" + " " + DateTime.Now + " ------------ " + "Log begins (" + version + ")\r\n";
+            LogEntry("-------------" + " " + DateTime.Now + " ------------ " + "Log begins (" + version + ")");
 
             WritePending();
 
@@ -70,7 +70,7 @@ namespace Zalvibex
 
         public static void EndLog(int DeviceCount)
         {
-            Log += "\r\n-------------" + " " + DateTime.Now + " ------------ " + "Log ends (" + "Total Devices: " + DeviceCount.ToString() + ")\r\n\r\n";
+            LogEntry("\r\n-------------" + " " + DateTime.Now + " ------------ " + "Log ends (" + "Total Devices: " + DeviceCount.ToString() + ")\r\n");
 
             WritePending();
         }

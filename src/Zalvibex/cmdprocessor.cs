@@ -82,7 +82,7 @@ namespace Zalvibex
         {
             if (Proc == null)
                 throw new Exception("Operation canceled!");
-            sLastOutput = sbFormatOutput.ToString();
+            lock (sbFormatOutput) sLastOutput = sbFormatOutput.ToString();
             if (sCmd != "")
             {
                 StreamWriter stmInput = Proc.StandardInput;
@@ -111,18 +111,18 @@ namespace Zalvibex
                 // ends after four sleeps, at 400 ms.
                 if (nTimeout <= nTotal && nTimeout != -1) break;
                 if (bCancel == true) break;
-                sOutput = sbFormatOutput.ToString();
+                lock (sbFormatOutput) sOutput = sbFormatOutput.ToString();
                 // Output seen before the last InputCommand is cut out, so only the reply to the
                 // latest command can satisfy sWait. Replace removes every copy of that earlier
                 // text, not just the leading one.
                 if (sLastOutput != "")
                     sOutput = sOutput.Replace(sLastOutput, "");
-                sError = sbFormatError.ToString();
+                lock (sbFormatError) sError = sbFormatError.ToString();
                 System.Threading.Thread.Sleep(100);
                 nTotal += 100;
             }
-            Output = sbFormatOutput.ToString();
-            Error = sbFormatError.ToString();
+            lock (sbFormatOutput) Output = sbFormatOutput.ToString();
+            lock (sbFormatError) Error = sbFormatError.ToString();
             // Any text on standard error, or a cancel request, ends the process. After that Proc
             // is null, and further calls throw until Start runs again.
             if (Error != "" || bCancel == true)
@@ -155,8 +155,8 @@ namespace Zalvibex
                 // Kill is called.
                 if (bCancel == true) throw (new Exception("Operation canceled!"));
             }
-            Output = sbFormatOutput.ToString();
-            Error = sbFormatError.ToString();
+            lock (sbFormatOutput) Output = sbFormatOutput.ToString();
+            lock (sbFormatError) Error = sbFormatError.ToString();
             Proc.Close();
             Proc = null;
         }
@@ -182,8 +182,8 @@ namespace Zalvibex
                 Proc.WaitForExit();
                 ExitCode = Proc.ExitCode;
             }
-            Output = sbFormatOutput.ToString();
-            Error = sbFormatError.ToString();
+            lock (sbFormatOutput) Output = sbFormatOutput.ToString();
+            lock (sbFormatError) Error = sbFormatError.ToString();
             Proc.Close();
             Proc = null;
         }
@@ -234,40 +234,53 @@ namespace Zalvibex
                 proc.BeginErrorReadLine();
                 // ExitTimeout defaults to 120000 ms, which is two minutes. If the tool runs
                 // longer, ExitCode keeps its previous value, -1 on a new instance, and the output
-                // copied so far is partial.
+                // copied so far is partial; with kill set, the tool is killed then.
                 if (proc.WaitForExit(ExitTimeout))
                 {
-                    if (kill == true)
-                    {
-                        try
-                        {
-                            proc.Kill();
-                        }
-                        catch (Exception)
-                        {
-                        }
-                    }
                     proc.WaitForExit();
                     ExitCode = proc.ExitCode;
                 }
-                Output = sbFormatOutput.ToString();
-                Error = sbFormatError.ToString();
+                else if (kill == true)
+                {
+                    try
+                    {
+                        proc.Kill();
+                    }
+                    catch (Exception)
+                    {
+                    }
+                    proc.WaitForExit();
+                }
+                lock (sbFormatOutput) Output = sbFormatOutput.ToString();
+                lock (sbFormatError) Error = sbFormatError.ToString();
                 proc.Close();
                 Input.Clear();
             }
             catch (Exception ex)
             {
                 ExceptionDesc = ex.ToString();
+                // A tool that started is stopped, and the process is released.
+                try
+                {
+                    proc.Kill();
+                }
+                catch (Exception)
+                {
+                }
+                proc.Close();
             }
         }
         void proc_OutputDataReceived(object sender, DataReceivedEventArgs e)
         {
-            // e.Data is null at the end of the stream, and AppendLine then adds only a line break.
-            sbFormatOutput.AppendLine(e.Data);
+            // e.Data is null at the end of the stream, which adds nothing. Every read of the
+            // buffers takes the same lock, so none runs while a line is appended.
+            if (e.Data != null)
+                lock (sbFormatOutput) sbFormatOutput.AppendLine(e.Data);
         }
         void proc_ErrorDataReceived(object sender, DataReceivedEventArgs e)
         {
-            sbFormatError.AppendLine(e.Data);
+            if (e.Data != null)
+                lock (sbFormatError) sbFormatError.AppendLine(e.Data);
         }
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Reflection;
 using System.Text.RegularExpressions;
@@ -26,7 +27,7 @@ namespace USBScrub.Tests
         }
 
         [Fact]
-        public void Execute_ReturnsOutputErrorAndExitCode_WithAndWithoutKill()
+        public void Execute_ReturnsOutputErrorAndExitCode_WithAndWithoutKill_AndKillsAToolPastTheTimeout()
         {
             foreach (bool kill in new[] { false, true })
             {
@@ -37,6 +38,12 @@ namespace USBScrub.Tests
                 Assert.StartsWith("err", cmd.Error);
                 Assert.Equal(3, cmd.ExitCode);
             }
+
+            CmdProcessor slow = new CmdProcessor();
+            slow.ExitTimeout = 500;
+            slow.Execute("/bin/sh", "-c \"echo $$; exec sleep 30\"", true);
+            int pid = int.Parse(slow.Output.Trim());
+            Assert.Throws<ArgumentException>(() => Process.GetProcessById(pid));
         }
 
         [Fact]
