@@ -70,7 +70,7 @@ namespace Zalvibex {
                 return;
             }
             this.Operation = op;
-            Int64 BufferFreeBytes = 0;
+            Int64 SourceBytesRead = 0;
             this.ErrorMessage = null;
 
             bool OperationResult;
@@ -161,9 +161,8 @@ namespace Zalvibex {
                             }
                             // A positive MaxBytesToCopy limits the copy. Zero or less copies the
                             // whole source disk.
-                            Int64 TargetSize = task.MaxBytesToCopy;
-                            if(TargetSize > 0) {
-                                this.TotalBytes = TargetSize;
+                            if(task.MaxBytesToCopy > 0) {
+                                this.TotalBytes = task.MaxBytesToCopy;
                             } else {
                                 this.TotalBytes = this.DiskGeo.DiskSize;
                             }
@@ -180,30 +179,30 @@ namespace Zalvibex {
                     do {
                         bufSource = sourceHandles.Queue.OpenWriteBuffer(Counter.Index, ref this.ThreadsRunning);
                         if(this.ThreadsRunning == 0) { break; }
-                        if(bufSource.Queue == IntPtr.Zero) {
-                            bufSource.Queue = Marshal.AllocHGlobal(BUFFER_SIZE);
+                        if(bufSource.Data == IntPtr.Zero) {
+                            bufSource.Data = Marshal.AllocHGlobal(BUFFER_SIZE);
                         }
 
                         // Image jobs with a byte limit stop reading once the limit is reached. A
                         // zero-length buffer is sent as the end marker.
-                        if(task.MakeImageFile == true && task.MaxBytesToCopy > 0 && BufferFreeBytes >= task.MaxBytesToCopy) {
+                        if(task.MakeImageFile == true && task.MaxBytesToCopy > 0 && SourceBytesRead >= task.MaxBytesToCopy) {
                             bufSource.BytesRead = 0;
                             break;
                         }
 
                         if(SourceType == BitLevelCopyProperties.DataSourceType.File) {
-                            OperationResult = Native.ReadFile(hSource, bufSource.Queue, BUFFER_SIZE, out bufSource.BytesRead, 0);
+                            OperationResult = Native.ReadFile(hSource, bufSource.Data, BUFFER_SIZE, out bufSource.BytesRead, 0);
                         } else {
                             // A pattern source fills the buffer with its pass's bytes up to
                             // TotalBytes, then gives 0 bytes as the end of a file does.
-                            bufSource.BytesRead = (int)Math.Min(BUFFER_SIZE, this.TotalBytes - BufferFreeBytes);
+                            bufSource.BytesRead = (int)Math.Min(BUFFER_SIZE, this.TotalBytes - SourceBytesRead);
                             byte[] Pattern = new byte[bufSource.BytesRead];
                             if(SourceType == BitLevelCopyProperties.DataSourceType.Ones) {
                                 for(int p = 0; p < Pattern.Length; p++) { Pattern[p] = 0xFF; }
                             } else if(SourceType == BitLevelCopyProperties.DataSourceType.Random) {
                                 RandomBytes.NextBytes(Pattern);
                             }
-                            Marshal.Copy(Pattern, 0, bufSource.Queue, Pattern.Length);
+                            Marshal.Copy(Pattern, 0, bufSource.Data, Pattern.Length);
                             OperationResult = true;
                         }
 
@@ -216,7 +215,7 @@ namespace Zalvibex {
                         // A zero-byte read means end of file. It ends the pass without an error.
                         if(OperationResult == false || bufSource.BytesRead <= 0) { break; }
 
-                        BufferFreeBytes += bufSource.BytesRead;
+                        SourceBytesRead += bufSource.BytesRead;
 
                         sourceHandles.Queue.CloseWriteBuffer(Counter.Index);
                         Counter.Increment();
@@ -285,7 +284,7 @@ namespace Zalvibex {
                     this.TotalBytesCompleted = new long[QueueCount];
                     threads = this.StartThreads(Operation);
 
-                    BufferFreeBytes = 0;
+                    SourceBytesRead = 0;
                 }
                 // Closed once per file. A rewound handle stays open across repeat passes.
                 Native.CloseHandle(hSource);
@@ -307,7 +306,7 @@ namespace Zalvibex {
                     StorageBuffer[] EndSBuffers = Handles[i].Queue.CleanUp();
                     if(EndSBuffers != null) {
                         for(int j = 0; j < EndSBuffers.Length; j++) {
-                            Marshal.FreeHGlobal(EndSBuffers[j].Queue);
+                            Marshal.FreeHGlobal(EndSBuffers[j].Data);
                         }
                     }
                 }
@@ -316,7 +315,7 @@ namespace Zalvibex {
             // A source read error after at least DiskGeo.DiskSize bytes of a source drive whose
             // geometry was read counts as reading past the end of the drive and is dropped. Any
             // other error marks every target failed with -1.
-            if(this.ErrorMessage != null && this.DiskGeo.DiskSize > 0 && BufferFreeBytes >= this.DiskGeo.DiskSize) {
+            if(this.ErrorMessage != null && this.DiskGeo.DiskSize > 0 && SourceBytesRead >= this.DiskGeo.DiskSize) {
                 this.ErrorMessage = null;
                 Logger.LogEntry("* ERROR OCCURRED WHILE READING SOURCE: Error will be ignored because it occurred past the bounds of the drive *");
             } else if(this.ErrorMessage != null) {
@@ -357,13 +356,13 @@ namespace Zalvibex {
                     buf = fileBuffer.Queue.OpenBuffer(Counter.Index, TargetNo);
                     if(buf == null || buf.BytesRead <= 0) { break; }
                     int BytesWritten;
-                    bool WriteResult = Native.WriteFile(fileBuffer.FileHandles[TargetNo], buf.Queue, buf.BytesRead, out BytesWritten, 0);
+                    bool WriteResult = Native.WriteFile(fileBuffer.FileHandles[TargetNo], buf.Data, buf.BytesRead, out BytesWritten, 0);
                     this.TotalBytesCompleted[TargetNo] += BytesWritten;
 
                     // The ratio is rounded to 3 places, so progress moves in 0.1% steps and status
                     // updates stay few. For example, 524288 of 1048576 bytes gives 50.0, and
                     // mapped with MaxProgress 50 and StartProgress 50 that shows 75.0%.
-                    decimal dRate = (decimal)(Math.Round(Convert.ToDouble((decimal)TotalBytesCompleted[TargetNo] / (decimal)TotalBytes), 3) * 100);
+                    decimal dRate = (decimal)(Math.Round(Convert.ToDouble((decimal)TotalBytesCompleted[TargetNo] / TotalBytes), 3) * 100);
                     // Values of 100 and above are never shown as a percentage. The final status
                     // text replaces them.
                     if(CurrentProgress < (((dRate / 100) * MaxProgress) + StartProgress) && dRate < 100) {
@@ -434,8 +433,8 @@ namespace Zalvibex {
             HandleBuffer fileBuffer;
             string message = null;
 
-            Native.DISK_GEOMETRY SrcDiskGeo = new Native.DISK_GEOMETRY();
-            IntPtr SrcBytes = Marshal.AllocHGlobal(BUFFER_SIZE);
+            Native.DISK_GEOMETRY DestDiskGeo = new Native.DISK_GEOMETRY();
+            IntPtr DestBuffer = Marshal.AllocHGlobal(BUFFER_SIZE);
 
             decimal NextProgress = 0;
 
@@ -453,7 +452,7 @@ namespace Zalvibex {
                 // In a bit-level verify, the target geometry is kept so the end check can allow
                 // reads past the disk size.
                 if(Operation == OperationType.BitLevelVerify) {
-                    if(this.GetGeometry(fileBuffer.FileHandles[TargetNo], out SrcDiskGeo) == false) {
+                    if(this.GetGeometry(fileBuffer.FileHandles[TargetNo], out DestDiskGeo) == false) {
                         message = "Unable to read drive geometry information.";
                         Logger.LogEntry("* VERIFY THREAD (" + Volume.DrivePath + ") CAN'T GET DRIVE GEOMETRY *");
                         break;
@@ -468,11 +467,11 @@ namespace Zalvibex {
                         int BytesRead;
                         // The target is read into its own buffer with the same length as the
                         // source chunk, so the two can be compared byte by byte.
-                        bool ReadResult = Native.ReadFile(fileBuffer.FileHandles[TargetNo], SrcBytes, buf.BytesRead, out BytesRead, 0);
+                        bool ReadResult = Native.ReadFile(fileBuffer.FileHandles[TargetNo], DestBuffer, buf.BytesRead, out BytesRead, 0);
 
                         this.TotalBytesCompleted[TargetNo] += BytesRead;
 
-                        decimal dRate = (decimal)(Math.Round(Convert.ToDouble((decimal)TotalBytesCompleted[TargetNo] / (decimal)TotalBytes), 3) * 100);
+                        decimal dRate = (decimal)(Math.Round(Convert.ToDouble((decimal)TotalBytesCompleted[TargetNo] / TotalBytes), 3) * 100);
                         if(NextProgress < dRate && dRate < 100) {
                             NextProgress = dRate;
                             UpdateStatus(TargetNo, "Verifying (" + string.Format("{0:F1}", NextProgress) + "%)");
@@ -486,9 +485,9 @@ namespace Zalvibex {
                         }
 
                         byte[] OrgBytes = new byte[buf.BytesRead];
-                        Marshal.Copy(buf.Queue, OrgBytes, 0, buf.BytesRead);
+                        Marshal.Copy(buf.Data, OrgBytes, 0, buf.BytesRead);
                         byte[] CpyBytes = new byte[BytesRead];
-                        Marshal.Copy(SrcBytes, CpyBytes, 0, BytesRead);
+                        Marshal.Copy(DestBuffer, CpyBytes, 0, BytesRead);
 
                         int i;
                         for(i = 0; i < OrgBytes.Length && i < CpyBytes.Length; i++) {
@@ -512,7 +511,7 @@ namespace Zalvibex {
                         // At the end of a file verify, one more read tests whether the target file
                         // is longer than the source. Any data found fails the check.
                         if(Operation == OperationType.Verify) {
-                            bool EndResult = Native.ReadFile(fileBuffer.FileHandles[TargetNo], SrcBytes, BUFFER_SIZE, out int BytesRead, 0);
+                            bool EndResult = Native.ReadFile(fileBuffer.FileHandles[TargetNo], DestBuffer, BUFFER_SIZE, out int BytesRead, 0);
                             if(EndResult == true && BytesRead > 0) {
                                 message = "Verification failed! A file was found that was larger than the source file. Try the copy operation again.";
                                 fileBuffer.Queue.CloseBuffer(Counter.Index, TargetNo);
@@ -535,11 +534,11 @@ namespace Zalvibex {
                 }
             } while(message == null && fileBuffer != null);
 
-            Marshal.FreeHGlobal(SrcBytes);
+            Marshal.FreeHGlobal(DestBuffer);
 
             // In a bit-level verify, an error after more bytes than the disk holds is ignored, as
             // in StartWrite.
-            if(message == null || (Operation == OperationType.BitLevelVerify && TotalBytesCompleted[TargetNo] > SrcDiskGeo.DiskSize)) {
+            if(message == null || (Operation == OperationType.BitLevelVerify && TotalBytesCompleted[TargetNo] > DestDiskGeo.DiskSize)) {
                 if(Operation == OperationType.BitLevelWrite) {
                     this.UpdateStatus(TargetNo, "Copy and Verify finalizing");
                 } else {
@@ -564,7 +563,7 @@ namespace Zalvibex {
         public void StartSmartCopy(OperationType op) {
             this.Operation = op;
             DiskReader.ResetPointer();
-            Int64 BufferFreeBytes = 0;
+            Int64 SourceBytesRead = 0;
             this.TotalBytesCompleted = new long[CurrentJob.TargetCount];
             this.ErrorMessage = null;
 
@@ -584,10 +583,10 @@ namespace Zalvibex {
             do {
                 bufSource = DiskCopyQueue.OpenWriteBuffer(DiskCopyCounter.Index, ref ThreadsRunning);
                 if(ThreadsRunning == 0) { break; }
-                if(bufSource.Queue == IntPtr.Zero) {
-                    bufSource.Queue = Marshal.AllocHGlobal(BUFFER_SIZE);
+                if(bufSource.Data == IntPtr.Zero) {
+                    bufSource.Data = Marshal.AllocHGlobal(BUFFER_SIZE);
                 }
-                OperationResult = DiskReader.ReadNext(bufSource.Queue, out bufSource.BytesRead, out bufSource.Position);
+                OperationResult = DiskReader.ReadNext(bufSource.Data, out bufSource.BytesRead, out bufSource.Position);
 
                 if(OperationResult == false) {
                     int err = Native.GetLastError();
@@ -602,7 +601,7 @@ namespace Zalvibex {
                 }
                 if(bufSource.BytesRead <= 0) { break; }
 
-                BufferFreeBytes += bufSource.BytesRead;
+                SourceBytesRead += bufSource.BytesRead;
 
                 DiskCopyQueue.CloseWriteBuffer(DiskCopyCounter.Index);
                 DiskCopyCounter.Increment();
@@ -613,8 +612,8 @@ namespace Zalvibex {
             WaitForThreads(threads);
             CloseFileHandles(DiskHandles);
             for(int i = 0; i < EndBuffers.Length; i++) {
-                if(EndBuffers[i].Queue != IntPtr.Zero) {
-                    Marshal.FreeHGlobal(EndBuffers[i].Queue);
+                if(EndBuffers[i].Data != IntPtr.Zero) {
+                    Marshal.FreeHGlobal(EndBuffers[i].Data);
                 }
             }
 
@@ -656,7 +655,7 @@ namespace Zalvibex {
                 }
 
                 int BytesWritten;
-                bool WriteResult = Native.WriteFile(DiskHandles[TargetNo], bufCopy.Queue, bufCopy.BytesRead, out BytesWritten, 0);
+                bool WriteResult = Native.WriteFile(DiskHandles[TargetNo], bufCopy.Data, bufCopy.BytesRead, out BytesWritten, 0);
 
                 // The position advances by the bytes actually written, so a short write leaves
                 // sOffset at the true position.
@@ -664,7 +663,7 @@ namespace Zalvibex {
 
                 this.TotalBytesCompleted[TargetNo] += BytesWritten;
 
-                decimal dRate = (decimal)(Math.Round(Convert.ToDouble((decimal)TotalBytesCompleted[TargetNo] / (decimal)TotalBytes), 3) * 100);
+                decimal dRate = (decimal)(Math.Round(Convert.ToDouble((decimal)TotalBytesCompleted[TargetNo] / TotalBytes), 3) * 100);
                 if(NextProgress < dRate && dRate < 100) {
                     NextProgress = dRate;
                     this.UpdateStatus(TargetNo, "Copying (" + string.Format("{0:F1}", NextProgress) + "%)");
@@ -708,14 +707,14 @@ namespace Zalvibex {
             USBVolume Volume = Volumes[CurrentJob.GetTarget(TargetNo).VolumeGUID];
             string message = null;
 
-            IntPtr SrcBytes = Marshal.AllocHGlobal(BUFFER_SIZE);
+            IntPtr DestBuffer = Marshal.AllocHGlobal(BUFFER_SIZE);
 
             decimal NextProgress = 0;
 
-            CircleCounter FileCounter = DiskCopyQueue.CreateCounter();
+            CircleCounter DiskCopyCounter = DiskCopyQueue.CreateCounter();
             Int64 sOffset = 0;
             do {
-                StorageBuffer buf = DiskCopyQueue.OpenBuffer(FileCounter.Index, TargetNo);
+                StorageBuffer buf = DiskCopyQueue.OpenBuffer(DiskCopyCounter.Index, TargetNo);
                 if(buf == null || buf.BytesRead <= 0) {
                     break;
                 }
@@ -727,7 +726,7 @@ namespace Zalvibex {
                         int err = Native.GetLastError();
                         message = "Verify seek error - " + Native.GetErrorMessage(err) + " (" + err.ToString() + ") ";
                         TotalBytesCompleted[TargetNo] = -1;
-                        DiskCopyQueue.CloseBuffer(FileCounter.Index, TargetNo);
+                        DiskCopyQueue.CloseBuffer(DiskCopyCounter.Index, TargetNo);
                         Logger.LogEntry("VERIFY THREAD (" + Volume.DrivePath + ") SEEK ERR: " + message);
                         break;
                     }
@@ -735,13 +734,13 @@ namespace Zalvibex {
                 }
 
                 int BytesRead;
-                bool ReadResult = Native.ReadFile(DiskHandles[TargetNo], SrcBytes, buf.BytesRead, out BytesRead, 0);
+                bool ReadResult = Native.ReadFile(DiskHandles[TargetNo], DestBuffer, buf.BytesRead, out BytesRead, 0);
 
                 sOffset += BytesRead;
 
                 this.TotalBytesCompleted[TargetNo] += BytesRead;
 
-                decimal dRate = (decimal)(Math.Round(Convert.ToDouble((decimal)TotalBytesCompleted[TargetNo] / (decimal)TotalBytes), 3) * 100);
+                decimal dRate = (decimal)(Math.Round(Convert.ToDouble((decimal)TotalBytesCompleted[TargetNo] / TotalBytes), 3) * 100);
                 if(NextProgress < dRate && dRate < 100) {
                     NextProgress = dRate;
                     this.UpdateStatus(TargetNo, "Verifying (" + string.Format("{0:F1}", NextProgress) + "%)");
@@ -750,15 +749,15 @@ namespace Zalvibex {
                     int err = Native.GetLastError();
                     message = "Source drive read error - " + Native.GetErrorMessage(err) + " (" + err.ToString() + ") ";
                     TotalBytesCompleted[TargetNo] = -1;
-                    DiskCopyQueue.CloseBuffer(FileCounter.Index, TargetNo);
+                    DiskCopyQueue.CloseBuffer(DiskCopyCounter.Index, TargetNo);
                     Logger.LogEntry("VERIFY THREAD (" + Volume.DrivePath + ") READ ERR: " + message);
                     break;
                 }
 
                 byte[] OrgBytes = new byte[buf.BytesRead];
-                Marshal.Copy(buf.Queue, OrgBytes, 0, buf.BytesRead);
+                Marshal.Copy(buf.Data, OrgBytes, 0, buf.BytesRead);
                 byte[] CpyBytes = new byte[BytesRead];
-                Marshal.Copy(SrcBytes, CpyBytes, 0, BytesRead);
+                Marshal.Copy(DestBuffer, CpyBytes, 0, BytesRead);
 
                 int i;
                 for(i = 0; i < OrgBytes.Length && i < CpyBytes.Length; i++) {
@@ -771,14 +770,14 @@ namespace Zalvibex {
                 if(i != OrgBytes.Length || OrgBytes.Length != CpyBytes.Length) {
                     message = "Verification failed! A file was found that did not match the source. Try the copy operation again.";
                     TotalBytesCompleted[TargetNo] = -1;
-                    DiskCopyQueue.CloseBuffer(FileCounter.Index, TargetNo);
+                    DiskCopyQueue.CloseBuffer(DiskCopyCounter.Index, TargetNo);
                     Logger.LogEntry("VERIFY THREAD (" + Volume.DrivePath + ") ERR: " + message);
                     break;
                 }
-                DiskCopyQueue.CloseBuffer(FileCounter.Index, TargetNo);
-                FileCounter.Increment();
+                DiskCopyQueue.CloseBuffer(DiskCopyCounter.Index, TargetNo);
+                DiskCopyCounter.Increment();
             } while(true);
-            Marshal.FreeHGlobal(SrcBytes);
+            Marshal.FreeHGlobal(DestBuffer);
 
             if(message == null) {
                 this.UpdateStatus(TargetNo, "Copy and Verify finalizing");
@@ -815,7 +814,7 @@ namespace Zalvibex {
                 // left them.
                 if(this.TotalBytesCompleted[i] != -1) {
                     uint Flags = 0;
-                    int FileAccess = 3;  // OPEN_EXISTING
+                    int CreationDisposition = 3;  // OPEN_EXISTING
                     string TargetFileName;
                     if(task.TaskType == Job.TaskType.BitLevelCopy || task.TaskType == Job.TaskType.SecureWipe) {
                         if(Access == 0) {
@@ -832,16 +831,16 @@ namespace Zalvibex {
                             // File writes recreate the target with the source file's attributes.
                             // The path comes from swapping the source root for the drive path.
                             Flags = Native.GetFileAttrSubset(fn);
-                            FileAccess = 2;  // CREATE_ALWAYS
+                            CreationDisposition = 2;  // CREATE_ALWAYS
                         }
                         TargetFileName = fn.Replace(Source, Volumes[this.CurrentJob.GetTarget(i).VolumeGUID].DrivePath);
                     }
 
                     IntPtr hDest;
                     if(Access == 0) {
-                        hDest = Native.CreateFile(TargetFileName, 0x80000000, /* READ ACCESS */ 1, IntPtr.Zero, FileAccess, Flags, IntPtr.Zero);
+                        hDest = Native.CreateFile(TargetFileName, 0x80000000, /* READ ACCESS */ 1, IntPtr.Zero, CreationDisposition, Flags, IntPtr.Zero);
                     } else {
-                        hDest = Native.CreateFile(TargetFileName, 0x80000000 | 0x40000000, /* READ/W ACCESS */ 1 | 2, IntPtr.Zero, FileAccess, Flags, IntPtr.Zero);
+                        hDest = Native.CreateFile(TargetFileName, 0x80000000 | 0x40000000, /* READ/W ACCESS */ 1 | 2, IntPtr.Zero, CreationDisposition, Flags, IntPtr.Zero);
                     }
 
                     FileHandles[i] = hDest;
@@ -849,17 +848,17 @@ namespace Zalvibex {
             }
             if(task.MakeImageFile == true) {
                 uint Flags = 0;
-                int FileAccess = 3;  // OPEN_EXISTING
+                int CreationDisposition = 3;  // OPEN_EXISTING
                 if(Access == 1) {
-                    FileAccess = 2;  // CREATE_ALWAYS
+                    CreationDisposition = 2;  // CREATE_ALWAYS
                 }
                 string TargetFileName = this.CurrentJob.GetTask(TaskNo).ImageFilePath;
 
                 IntPtr hDest;
                 if(Access == 0) {
-                    hDest = Native.CreateFile(TargetFileName, 0x80000000, /* READ ACCESS */ 1, IntPtr.Zero, FileAccess, Flags, IntPtr.Zero);
+                    hDest = Native.CreateFile(TargetFileName, 0x80000000, /* READ ACCESS */ 1, IntPtr.Zero, CreationDisposition, Flags, IntPtr.Zero);
                 } else {
-                    hDest = Native.CreateFile(TargetFileName, 0x80000000 | 0x40000000, /* READ/W ACCESS */ 1 | 2, IntPtr.Zero, FileAccess, Flags, IntPtr.Zero);
+                    hDest = Native.CreateFile(TargetFileName, 0x80000000 | 0x40000000, /* READ/W ACCESS */ 1 | 2, IntPtr.Zero, CreationDisposition, Flags, IntPtr.Zero);
                 }
 
                 // The image file always takes the last slot, after the targets.

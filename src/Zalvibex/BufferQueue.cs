@@ -38,7 +38,7 @@ namespace Zalvibex
     /// </summary>
     class StorageBuffer
     {
-        public IntPtr Queue;
+        public IntPtr Data;
         public int BytesRead;
         public long Position;
     }
