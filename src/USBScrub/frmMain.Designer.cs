@@ -15,9 +15,9 @@ namespace USBScrub
             this.btnRun = new System.Windows.Forms.Button();
             this.lblUsbDeview = new System.Windows.Forms.Label();
             this.cbClearHubs = new System.Windows.Forms.CheckBox();
-            this.label2 = new System.Windows.Forms.Label();
+            this.lblDescription = new System.Windows.Forms.Label();
             this.lblStatus = new System.Windows.Forms.Label();
-            this.label1 = new System.Windows.Forms.Label();
+            this.lblAbout = new System.Windows.Forms.Label();
             this.btnCreateImage = new System.Windows.Forms.Button();
             this.SuspendLayout();
             // 
@@ -88,16 +88,16 @@ namespace USBScrub
             this.cbClearHubs.Text = "Clean Zalvibex hubs (optional)";
             this.cbClearHubs.UseVisualStyleBackColor = true;
             // 
-            // label2
+            // lblDescription
             // 
-            this.label2.AutoSize = true;
-            this.label2.Font = new System.Drawing.Font("Microsoft Sans Serif", 8.25F, System.Drawing.FontStyle.Bold, System.Drawing.GraphicsUnit.Point, ((byte)(0)));
-            this.label2.Location = new System.Drawing.Point(22, 12);
-            this.label2.Name = "label2";
-            this.label2.Size = new System.Drawing.Size(172, 39);
-            this.label2.TabIndex = 13;
-            this.label2.Text = "All disconnected USB mass\r\nstorage drives and USB hubs\r\nwill be uninstalled.";
-            this.label2.TextAlign = System.Drawing.ContentAlignment.MiddleCenter;
+            this.lblDescription.AutoSize = true;
+            this.lblDescription.Font = new System.Drawing.Font("Microsoft Sans Serif", 8.25F, System.Drawing.FontStyle.Bold, System.Drawing.GraphicsUnit.Point, ((byte)(0)));
+            this.lblDescription.Location = new System.Drawing.Point(22, 12);
+            this.lblDescription.Name = "lblDescription";
+            this.lblDescription.Size = new System.Drawing.Size(172, 39);
+            this.lblDescription.TabIndex = 13;
+            this.lblDescription.Text = "All disconnected USB mass\r\nstorage drives and USB hubs\r\nwill be uninstalled.";
+            this.lblDescription.TextAlign = System.Drawing.ContentAlignment.MiddleCenter;
             // 
             // lblStatus
             // 
@@ -109,18 +109,18 @@ namespace USBScrub
             this.lblStatus.TabIndex = 20;
             this.lblStatus.TextAlign = System.Drawing.ContentAlignment.MiddleCenter;
             // 
-            // label1
+            // lblAbout
             // 
-            this.label1.AutoSize = true;
-            this.label1.Cursor = System.Windows.Forms.Cursors.Hand;
-            this.label1.Font = new System.Drawing.Font("Microsoft Sans Serif", 8.25F, System.Drawing.FontStyle.Underline, System.Drawing.GraphicsUnit.Point, ((byte)(0)));
-            this.label1.ForeColor = System.Drawing.Color.Blue;
-            this.label1.Location = new System.Drawing.Point(63, 204);
-            this.label1.Name = "label1";
-            this.label1.Size = new System.Drawing.Size(91, 13);
-            this.label1.TabIndex = 21;
-            this.label1.Text = "About USB Scrub";
-            this.label1.Click += new System.EventHandler(this.label1_Click);
+            this.lblAbout.AutoSize = true;
+            this.lblAbout.Cursor = System.Windows.Forms.Cursors.Hand;
+            this.lblAbout.Font = new System.Drawing.Font("Microsoft Sans Serif", 8.25F, System.Drawing.FontStyle.Underline, System.Drawing.GraphicsUnit.Point, ((byte)(0)));
+            this.lblAbout.ForeColor = System.Drawing.Color.Blue;
+            this.lblAbout.Location = new System.Drawing.Point(63, 204);
+            this.lblAbout.Name = "lblAbout";
+            this.lblAbout.Size = new System.Drawing.Size(91, 13);
+            this.lblAbout.TabIndex = 21;
+            this.lblAbout.Text = "About USB Scrub";
+            this.lblAbout.Click += new System.EventHandler(this.lblAbout_Click);
             // 
             // btnCreateImage
             // 
@@ -138,14 +138,14 @@ namespace USBScrub
             this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Font;
             this.ClientSize = new System.Drawing.Size(211, 259);
             this.Controls.Add(this.btnCreateImage);
-            this.Controls.Add(this.label1);
+            this.Controls.Add(this.lblAbout);
             this.Controls.Add(this.progressBar1);
             this.Controls.Add(this.cbCleanDrives);
             this.Controls.Add(this.btnClose);
             this.Controls.Add(this.btnRun);
             this.Controls.Add(this.lblUsbDeview);
             this.Controls.Add(this.cbClearHubs);
-            this.Controls.Add(this.label2);
+            this.Controls.Add(this.lblDescription);
             this.Controls.Add(this.lblStatus);
             this.Icon = ((System.Drawing.Icon)(resources.GetObject("$this.Icon")));
             this.Name = "frmMain";
@@ -163,9 +163,9 @@ namespace USBScrub
         private System.Windows.Forms.Button btnRun;
         private System.Windows.Forms.Label lblUsbDeview;
         private System.Windows.Forms.CheckBox cbClearHubs;
-        private System.Windows.Forms.Label label2;
+        private System.Windows.Forms.Label lblDescription;
         private System.Windows.Forms.Label lblStatus;
-        private System.Windows.Forms.Label label1;
+        private System.Windows.Forms.Label lblAbout;
         private System.Windows.Forms.Button btnCreateImage;
     }
 }

@@ -124,8 +124,6 @@ namespace USBScrub
                 sbReport.AppendLine("Total successful: " + lstSuccess.Count.ToString());
             }
             
-            //the report output string
-            string sOutput = sbReport.ToString();
             this.btnClose.Enabled = true;
             this.btnRun.Enabled = true;
             this.cbCleanDrives.Enabled = true;
@@ -136,7 +134,7 @@ namespace USBScrub
             this.lblStatus.Visible = true;
             
             //show the output report
-            frmDiagReport dlg = new frmDiagReport(sOutput);
+            frmDiagReport dlg = new frmDiagReport(sbReport.ToString());
             dlg.ShowDialog(this);
         }
 
@@ -185,7 +183,7 @@ namespace USBScrub
             this.progressBar1.Value = 0;
 
             //go through all device GUIDs
-            for (int j = 0; j < 3; j++)
+            for (int j = 0; j < arrGuids.Length; j++)
             {
                 //get a new list of disk drives
                 IntPtr pDevInfo = Native.SetupDiGetClassDevs(ref arrGuids[j], 0, IntPtr.Zero, 0);
@@ -216,17 +214,17 @@ namespace USBScrub
                 i = 0;
                 // This is the bar value when this class starts, so each class measures its
                 // progress from its own start.
-                int nEndRange = this.progressBar1.Value;
+                int nRangeStart = this.progressBar1.Value;
                 while (Native.SetupDiEnumDeviceInfo(pDevInfo, i, ref spDevData))
                 {
                     //increment the progress bar according to how many drives we're done with
-                    decimal dProgress = (decimal)(i + 1) / (decimal)nTotalDevices * 100;
+                    decimal dProgress = (decimal)(i + 1) / nTotalDevices * 100;
                     // Each class moves the bar 32 steps: the last device gives 100, and 32 × 3.2 =
                     // 102.4 is the first multiple to reach it. With 10 devices, device 5 gives 50,
                     // so the bar stops 16 steps past the start (51.2). Three classes make 96
                     // steps, under the default Maximum of 100. PerformStep stops at Maximum, so a
                     // larger total would keep this loop running.
-                    while (dProgress > (decimal)((this.progressBar1.Value - nEndRange) * 3.2))
+                    while (dProgress > (decimal)((this.progressBar1.Value - nRangeStart) * 3.2))
                     {
                         this.progressBar1.PerformStep();
                     }
@@ -314,7 +312,7 @@ namespace USBScrub
         /// Removes the specified device from the registry
         /// </summary>
         /// <param name="DeviceSet">Pointer to a device info set that contains the device to uninstall</param>
-        /// <param name="DevInfo">Pointer to a SA_DEVINFO_DATA structure that specifies the device to uninstall</param>
+        /// <param name="DevInfo">Pointer to a SP_DEVINFO_DATA structure that specifies the device to uninstall</param>
         /// <returns>Returns true on success, false otherwise</returns>
         public bool UninstallDevice(IntPtr DeviceSet, ref Native.SP_DEVINFO_DATA DevInfo)
         {
@@ -339,7 +337,7 @@ namespace USBScrub
 
         #endregion Private Methods
 
-        private void label1_Click(object sender, EventArgs e)
+        private void lblAbout_Click(object sender, EventArgs e)
         {
             frmAbout about = new frmAbout();
             about.ShowDialog(this);

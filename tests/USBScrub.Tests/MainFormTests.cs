@@ -112,7 +112,7 @@ namespace USBScrub.Tests
             {
                 form.Show();
                 string text = null;
-                Assert.True(Helpers.WhileShown<frmAbout>(() => Helpers.Click(form, "label1_Click"), dlg =>
+                Assert.True(Helpers.WhileShown<frmAbout>(() => Helpers.Click(form, "lblAbout_Click"), dlg =>
                 {
                     text = Helpers.Field<Label>(dlg, "lblVersion").Text;
                     return true;
