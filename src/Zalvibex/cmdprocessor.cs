@@ -134,7 +134,6 @@ namespace Zalvibex
         {
             if (Proc == null)
                 throw new Exception("Operation canceled!");
-            if (nTimeout == -1) nTimeout = -1;
             int nTotal = 0;
             while (nTotal < nTimeout || nTimeout == -1)
             {
